@@ -599,7 +599,7 @@ namespace MatchTablets
         }
 
         // Texto en minúsculas, sin tildes ni signos.
-        static string Norm(string x)
+        internal static string Norm(string x)
         {
             string d = (x ?? "").Normalize(NormalizationForm.FormD);
             var sb = new StringBuilder();
