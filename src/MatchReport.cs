@@ -641,7 +641,7 @@ namespace MatchTablets
                 }
                 if (sc == null) return;
                 if (_head.Count >= 3) _head[1] = sc;
-                else _head = new List<string> { _head.Count > 0 ? _head[0] : "", sc, _head.Count > 2 ? _head[2] : "" };
+                else _head = new List<string> { _head.Count > 0 ? _head[0] : "", sc, _head.Count > 1 ? _head[1] : "" };
                 Log.LogInfo("marcador (respaldo): " + sc);
             }
             catch (Exception ex) { Log.LogError("marcador: " + ex.Message); }
