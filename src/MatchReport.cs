@@ -161,11 +161,11 @@ namespace MatchTablets
         // Botón propio del mod sobre el tile de eventos.
         public static void EnsureButton()
         {
-            var root0 = Root();
-            if (root0 == null) return;
+            var root = Root();
+            if (root == null) return;
             // Sobre el tile de eventos (cuadro MatchEventsCard): nada de pildoras
             // flotantes tapando el marcador durante el partido.
-            var evCard = FindName(root0, "MatchEventsCard");
+            var evCard = FindName(root, "MatchEventsCard");
             // The button is inserted only while the events card is visible.
             if (evCard == null || !Shown(evCard)) return;
             // The presence check makes repeated calls add the button only once.
@@ -272,8 +272,8 @@ namespace MatchTablets
                 if (_wait-- > 0) return;
                 if (_state == 10)
                 {
-                    var r0 = Root();
-                    var evCard = r0 != null ? FindName(r0, "MatchEventsCard") : null;
+                    var r = Root();
+                    var evCard = r != null ? FindName(r, "MatchEventsCard") : null;
                     // The card is checked every 10 ticks after the initial 20. The eleventh failed
                     // check gives up with E103 and keeps the events read in Start.
                     if (evCard != null && Shown(evCard)) { _state = 12; _wait = 2; _tries = 0; }
